@@ -13,7 +13,8 @@ namespace CyveVo.Launcher
         private const uint QueryLimitedInformation = 0x1000;
         private static readonly IntPtr Invalid = new IntPtr(-1);
 
-        [StructLayout(LayoutKind.Sequential)]
+        // BY_HANDLE_FILE_INFORMATION: its FILETIMEs sit on four-byte boundaries.
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         private struct ByHandleFileInformation
         {
             internal uint Attributes;
