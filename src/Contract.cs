@@ -172,7 +172,9 @@ namespace CyveVo.Launcher
         {
             try
             {
-                string pre = folder.TrimEnd('\\') + "\\";
+                // Taken through GetFullPath like the combined path, so both use the host's
+                // separator; on Windows a full folder comes back as it was.
+                string pre = System.IO.Path.GetFullPath(folder.TrimEnd('\\') + "\\");
                 // "a/../../x" resolves out of the folder and fails the StartsWith test.
                 string full = System.IO.Path.GetFullPath(pre + relPath.Replace('/', '\\'));
                 // The length test refuses a path that resolves to the folder itself.
