@@ -76,22 +76,37 @@ namespace CyveVo.Tests
             return port;
         }
 
-        internal static Server Serve(Publisher p, string fleet)
+        internal static Server Serve(Publisher p, string fleet, out int port)
         {
-            return new Server(p.Out, FreePort(), "/sf_main", fleet);
+            port = FreePort();
+            return new Server(p.Out, port, "/sf_main", fleet);
         }
 
-        /// <summary>Options as Program parses them, pointed at a root of the test's and at the stand-in servers.</summary>
-        internal static Options Opts(string root, int port, params string[] args)
+        /// <summary>A fresh %LOCALAPPDATA% for this process, so the default root is the test's own.</summary>
+        internal static string NewRoot()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewDir());
+            return Paths.DefaultRoot();
+        }
+
+        /// <summary>Options as Program parses them, pointed at the stand-in servers on this port and at shell folders of the test's.</summary>
+        internal static Options Opts(int port, params string[] args)
         {
             Options o = Options.Parse(args);
             Assert.Null(o.Error);
-            o.Root = root;
             o.Api = "http://127.0.0.1:" + port + "/sf_main";
             o.Cdn = "http://127.0.0.1:" + port;
-            o.ShellDir = Path.Combine(root + "-shell");
-            o.UninstallKey = "CyveVoTests-" + Path.GetFileName(root);
+            o.ShellDir = o.Root + "-shell";
+            o.UninstallKey = "CyveVoTests-" + Guid.NewGuid().ToString("N");
             return o;
+        }
+
+        /// <summary>The updater as Program builds it for --update with --progress.</summary>
+        internal static int Updater(Options o, KeyPair key)
+        {
+            using (Http http = new Http())
+            using (ProgressFile progress = new ProgressFile(o.Progress, true, o.Update))
+                return new RoleRun { O = o, Key = key, Http = http, Progress = progress }.Updater();
         }
 
         // The stand-in game: notes where it started in the root's game-started.txt, then stays as
