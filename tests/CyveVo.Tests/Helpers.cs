@@ -157,11 +157,19 @@ namespace CyveVo.Tests
         }
 
         /// <summary>
-        /// Runs a role's work behind the window as Program.RunWindowed does: on an STA worker once the
-        /// window is shown, the window closed when it ends. Each answer is a question's opening words
-        /// and the button to click when it is asked; the questions seen go into asked.
+        /// Runs a role as Program builds it, behind the window as Program.RunWindowed does: on an STA
+        /// worker once the window is shown, the window closed when it ends. Each answer is a
+        /// question's opening words and the button to click when it is asked; the questions seen go
+        /// into asked.
         /// </summary>
-        internal static int Windowed(Func<LauncherWindow, int> work, List<string> asked, params string[] answers)
+        internal static int Windowed(Options o, KeyPair key, Func<RoleRun, Func<LauncherWindow, int>> role, List<string> asked, params string[] answers)
+        {
+            using (Http http = new Http())
+            using (ProgressFile progress = new ProgressFile(o.Progress, true))
+                return Windowed(role(new RoleRun { O = o, Key = key, Http = http, Progress = progress }), asked, answers);
+        }
+
+        private static int Windowed(Func<LauncherWindow, int> work, List<string> asked, string[] answers)
         {
             int code = -1, next = 0;
             Exception fault = null;
