@@ -146,12 +146,13 @@ namespace CyveVo.Tests
             if (env != null) foreach (KeyValuePair<string, string> kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
             using (Process p = Process.Start(si))
             {
-                string err = null;
-                Thread t = new Thread(delegate () { err = p.StandardError.ReadToEnd(); });
-                t.Start();
-                string o = p.StandardOutput.ReadToEnd();
+                // A child it starts may hold the output open, so the output is read aside and
+                // only the program itself is waited for.
+                string o = null, err = null;
+                Thread[] read = { new Thread(delegate () { o = p.StandardOutput.ReadToEnd(); }), new Thread(delegate () { err = p.StandardError.ReadToEnd(); }) };
+                foreach (Thread t in read) { t.IsBackground = true; t.Start(); }
                 Assert.True(p.WaitForExit(120000), "the program did not end");
-                t.Join();
+                foreach (Thread t in read) t.Join(3000);
                 return new Ran { Code = p.ExitCode, Out = o, Err = err };
             }
         }
