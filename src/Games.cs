@@ -45,7 +45,8 @@ namespace CyveVo.Launcher
 	// path are matched.
 	internal sealed class RootPaths
 	{
-		// Base = root with a trailing separator.
+		// Base = root with a trailing separator, the host's own ('\\' on Windows), as the image
+		// and final paths come back with it.
 		private readonly List<string> Bases = new List<string>();
 
 		// Where a deployment folder's contents really are, with a trailing
@@ -56,14 +57,14 @@ namespace CyveVo.Launcher
 		{
 			// Trailing separator keeps "C:\\Game" from matching "C:\\GameOther"; extra trailing
 			// backslashes are trimmed first so exactly one remains.
-			string trimmed = root.TrimEnd('\\') + "\\";
+			string trimmed = root.TrimEnd('\\') + Path.DirectorySeparatorChar;
 			Bases.Add(trimmed);
 			string canon = Native.FinalPath(root);
 			// The final path is added only when it differs, so a root that is not itself linked is
 			// matched once.
-			if (canon != null && !string.Equals(canon + "\\", trimmed, StringComparison.OrdinalIgnoreCase))
+			if (canon != null && !string.Equals(canon + Path.DirectorySeparatorChar, trimmed, StringComparison.OrdinalIgnoreCase))
 			{
-				Bases.Add(canon + "\\");
+				Bases.Add(canon + Path.DirectorySeparatorChar);
 			}
 
 			try
@@ -81,7 +82,7 @@ namespace CyveVo.Launcher
 						string target = Native.FinalPath(d.FullName);
 						if (target != null)
 						{
-							Linked.Add(new KeyValuePair<string, string>(target + "\\", d.Name));
+							Linked.Add(new KeyValuePair<string, string>(target + Path.DirectorySeparatorChar, d.Name));
 						}
 					}
 				}
@@ -112,7 +113,7 @@ namespace CyveVo.Launcher
 				if (path.StartsWith(b + "app-", StringComparison.OrdinalIgnoreCase))
 				{
 					string rest = path.Substring(b.Length);
-					int sep = rest.IndexOf('\\');
+					int sep = rest.IndexOf(Path.DirectorySeparatorChar);
 					// The first segment below the base is the folder name; with no separator the
 					// whole rest is used.
 					into.Add(sep > 0 ? rest.Substring(0, sep) : rest);

@@ -12,6 +12,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
 #include <unistd.h>
@@ -156,16 +157,49 @@ DWORD GetFinalPathNameByHandleW(void *hv, wch *out, DWORD size, DWORD flags)
     return read_link(link, out, size);
 }
 
+/* A program Mono runs has mono as its executable; its image, as Windows would name it, is the
+   first .exe among its arguments. */
+static int managed_image(int pid, char *out, size_t size)
+{
+    char path[64], args[8192];
+    snprintf(path, sizeof path, "/proc/%d/cmdline", pid);
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    size_t n = fread(args, 1, sizeof args - 1, f);
+    fclose(f);
+    args[n] = 0;
+    for (char *a = args + strlen(args) + 1; a < args + n; a += strlen(a) + 1) {
+        size_t len = strlen(a);
+        if (a[0] == '-' || len < 4 || strcasecmp(a + len - 4, ".exe")) continue;
+        if (a[0] == '/') snprintf(out, size, "%s", a);
+        else {
+            char cwd[PATH_MAX];
+            snprintf(path, sizeof path, "/proc/%d/cwd", pid);
+            ssize_t c = readlink(path, cwd, sizeof cwd - 1);
+            if (c < 0) return 0;
+            cwd[c] = 0;
+            snprintf(out, size, "%s/%s", cwd, a);
+        }
+        return 1;
+    }
+    return 0;
+}
+
 BOOL QueryFullProcessImageNameW(void *hv, DWORD flags, wch *out, DWORD *size)
 {
     (void)flags;
     struct handle *h = hv;
     if (!h || h->pid <= 0) return 0;
-    char link[64];
+    char link[64], image[PATH_MAX];
     snprintf(link, sizeof link, "/proc/%d/exe", h->pid);
-    DWORD n = read_link(link, out, *size);
-    if (n == 0 || n >= *size) return 0;
-    *size = n;
+    ssize_t n = readlink(link, image, sizeof image - 1);
+    if (n < 0) return 0;
+    image[n] = 0;
+    const char *base = strrchr(image, '/');
+    if (!strncmp(base ? base + 1 : image, "mono", 4)) managed_image(h->pid, image, sizeof image);
+    DWORD units = to16(image, out, *size);
+    if (units >= *size) return 0;
+    *size = units;
     return 1;
 }
 

@@ -42,7 +42,8 @@ namespace CyveVo.Tests
             Assert.True(Directory.Exists(Path.Combine(root, "app-2024.2")));
             Assert.Equal("2024.2", StateStore.TryRead(root).Previous);
 
-            // Offline, the installed build starts.
+            // Offline, once the last game has ended, the installed build starts.
+            Assert.True(Helpers.Within(20, () => { using (GameScan g = Games.Scan(root, "Game")) return !g.Running; }));
             File.Delete(Path.Combine(root, "game-seconds.txt"));
             File.Delete(Path.Combine(root, "game-started.txt"));
             Assert.Equal(0, Helpers.Windowed(Helpers.Opts(Helpers.FreePort()), Helpers.Key(p), r => r.Launcher, null));
@@ -111,6 +112,31 @@ namespace CyveVo.Tests
             using (Helpers.Serve(p, "2024.1", out port))
                 Assert.Equal(0, Helpers.Windowed(Helpers.Opts(port, "--relaunch", "--pid", pid.ToString()), Helpers.Key(p), r => r.Launcher, null));
             Assert.Equal(Path.Combine(root, "app-2024.1") + "\n", Started(root));
+        }
+
+        [Fact]
+        public void ARunningGameIsBroughtToTheFrontAndHoldsOffRepair()
+        {
+            Publisher p = Helpers.NewPublisher();
+            p.Publish(Helpers.GameDir(), "2024.1", "Game.exe", null);
+            string root = Helpers.NewRoot();
+            string app = Path.Combine(root, "app-2024.1");
+            int port;
+            using (Helpers.Serve(p, "2024.1", out port))
+            {
+                Assert.Equal(0, Helpers.Updater(Helpers.Opts(port, "--update", "2024.1", "--progress", Path.Combine(root, "update", "progress-1.json")), Helpers.Key(p)));
+                File.WriteAllText(Path.Combine(root, "game-seconds.txt"), "30");
+                using (Process game = Process.Start(new ProcessStartInfo(Path.Combine(app, "Game.exe")) { UseShellExecute = false, WorkingDirectory = app }))
+                {
+                    Assert.True(Helpers.Within(10, () => Started(root) != ""));
+                    Assert.Equal(0, Helpers.Windowed(Helpers.Opts(port), Helpers.Key(p), r => r.Launcher, null));
+                    List<string> asked = new List<string>();
+                    Assert.Equal(10, Helpers.Windowed(Helpers.Opts(port, "--repair"), Helpers.Key(p), r => r.Repair, asked, "Close CyveVo first", "Close"));
+                    Assert.Single(asked);
+                    game.Kill();
+                }
+            }
+            Assert.Equal(app + "\n", Started(root));
         }
 
         [Fact]
