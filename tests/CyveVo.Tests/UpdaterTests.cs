@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using CyveVo.GameServers;
 using CyveVo.Launcher;
 using Xunit;
@@ -80,6 +81,16 @@ namespace CyveVo.Tests
                 Options stale = Helpers.Opts(port, "--update", "2024.1", "--progress", progress);
                 Assert.Equal(9, Helpers.Updater(stale, Helpers.Key(p)));
                 Assert.Equal("stale", Json.Text(Progress(stale), "error"));
+                // Another launcher holds the root.
+                using (ManualResetEventSlim held = new ManualResetEventSlim(), done = new ManualResetEventSlim())
+                {
+                    Thread other = new Thread(delegate () { using (RootMutex m = new RootMutex(root)) { m.TryAcquire(0); held.Set(); done.Wait(); } });
+                    other.Start();
+                    held.Wait();
+                    Assert.Equal(8, Helpers.Updater(Helpers.Opts(port, "--update", "2024.2", "--progress", progress), Helpers.Key(p)));
+                    done.Set();
+                    other.Join();
+                }
                 // The CDN has no such build.
                 Assert.Equal(4, Helpers.Updater(Helpers.Opts(port, "--update", "2024.2", "--progress", progress), Helpers.Key(p)));
 
