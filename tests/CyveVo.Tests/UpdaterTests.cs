@@ -64,6 +64,15 @@ namespace CyveVo.Tests
                 Assert.Equal(0L, Json.Int(Progress(o), "exitCode"));
                 Assert.Equal("done", Json.Text(Progress(o), "state"));
             }
+
+            // A lost state.json is rebuilt from the builds whose manifests verify, the fleet's first.
+            File.Delete(Path.Combine(root, "state.json"));
+            bool repaired;
+            StateData rebuilt = StateStore.Load(root, Helpers.Key(p), "2024.1", out repaired);
+            Assert.True(repaired);
+            Assert.Equal("2024.1", rebuilt.Current);
+            Assert.Equal("2024.2", rebuilt.Previous);
+            Assert.Equal("", StateStore.Load(root, KeyPair.Embedded(), "2024.1", out repaired).Current);
         }
 
         [Fact]
