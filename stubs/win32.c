@@ -346,13 +346,20 @@ static DWORD file_release(void *p) { return release(FROM_FILE(p)); }
 
 static HRESULT get_class_id(void *p, GUID *out) { (void)p; *out = clsid_shell_link; return S_OK; }
 
+/* Opens the .lnk file named in UTF-16. */
+static FILE *open_link(const wch *name, const char *mode)
+{
+    char *path = to8(name, 1);
+    FILE *f = path ? fopen(path, mode) : NULL;
+    free(path);
+    return f;
+}
+
 static HRESULT load(void *p, const wch *name, DWORD mode)
 {
     (void)mode;
     struct shell_link *o = FROM_FILE(p);
-    char *path = to8(name, 1);
-    FILE *f = path ? fopen(path, "r") : NULL;
-    free(path);
+    FILE *f = open_link(name, "r");
     if (!f) return E_FAIL;
     char line[8192];
     while (fgets(line, sizeof line, f)) {
@@ -372,9 +379,7 @@ static HRESULT save(void *p, const wch *name, BOOL remember)
 {
     (void)remember;
     struct shell_link *o = FROM_FILE(p);
-    char *path = to8(name, 1);
-    FILE *f = path ? fopen(path, "w") : NULL;
-    free(path);
+    FILE *f = open_link(name, "w");
     if (!f) return E_FAIL;
     for (int i = 0; i < FIELDS; i++) fprintf(f, "%s=%s\n", names[i], o->field[i] ? o->field[i] : "");
     fprintf(f, "index=%d\n", o->icon_index);
