@@ -176,9 +176,10 @@ static int managed_image(int pid, char *out, size_t size)
             char cwd[PATH_MAX];
             snprintf(path, sizeof path, "/proc/%d/cwd", pid);
             ssize_t c = readlink(path, cwd, sizeof cwd - 1);
-            if (c < 0) return 0;
-            cwd[c] = 0;
-            snprintf(out, size, "%s/%s", cwd, a);
+            if (c < 0 || (size_t)c + 1 + len >= size) return 0;
+            memcpy(out, cwd, c);
+            out[c] = '/';
+            memcpy(out + c + 1, a, len + 1);
         }
         return 1;
     }
