@@ -279,7 +279,7 @@ namespace CyveVo.Launcher
                         if (r != null)
                         {
                             Log.Info("relaunch: waiting up to 120 s for the game (pid " + O.Pid + ") to exit");
-                            if (!r.WaitForExit(120000))
+                            if (!ProcessExit.Within(r, 120000))
                             {
                                 Log.Warn("relaunch: the game is still running after 120 s");
                                 Progress.Interim(12);

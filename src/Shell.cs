@@ -694,7 +694,7 @@ namespace CyveVo.Launcher
                 {
                     // After 30 s the finisher goes on anyway; the mutex and the lock checks below
                     // still guard the deletion.
-                    if (!parent.WaitForExit(30000))
+                    if (!ProcessExit.Within(parent, 30000))
                     {
                         lines.Add("the uninstall process " + o.Pid + " did not exit within 30 s");
                     }

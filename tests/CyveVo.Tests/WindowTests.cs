@@ -97,21 +97,30 @@ namespace CyveVo.Tests
         }
 
         [Fact]
-        public void RelaunchAfterTheGameHasExitedGoesOnAsTheLauncher()
+        public void RelaunchWaitsForTheGameAShellStartedThenGoesOnAsTheLauncher()
         {
-            int pid;
-            using (Process gone = Process.Start("/bin/true"))
-            {
-                gone.WaitForExit();
-                pid = gone.Id;
-            }
             Publisher p = Helpers.NewPublisher();
             p.Publish(Helpers.GameDir(), "2024.1", "Game.exe", null);
             string root = Helpers.NewRoot();
+            string app = Path.Combine(root, "app-2024.1");
             int port;
             using (Helpers.Serve(p, "2024.1", out port))
-                Assert.Equal(0, Helpers.Windowed(Helpers.Opts(port, "--relaunch", "--pid", pid.ToString()), Helpers.Key(p), r => r.Launcher, null));
-            Assert.Equal(Path.Combine(root, "app-2024.1") + "\n", Started(root));
+            {
+                Assert.Equal(0, Helpers.Updater(Helpers.Opts(port, "--update", "2024.1", "--progress", Path.Combine(root, "update", "progress-1.json")), Helpers.Key(p)));
+                File.WriteAllText(Path.Combine(root, "game-seconds.txt"), "5");
+                // Started in the background by a shell, as a desktop starts it, so the test's own
+                // Mono is not its parent.
+                ProcessStartInfo si = new ProcessStartInfo("/bin/sh", "-c 'mono Game.exe >/dev/null 2>&1 & echo $!'")
+                {
+                    UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = app,
+                };
+                string pid;
+                using (Process sh = Process.Start(si)) { pid = sh.StandardOutput.ReadLine(); sh.WaitForExit(); }
+                Assert.True(Helpers.Within(10, () => Started(root) != ""));
+                // The game is started again only once the first one is no longer running.
+                Assert.Equal(0, Helpers.Windowed(Helpers.Opts(port, "--relaunch", "--pid", pid), Helpers.Key(p), r => r.Launcher, null, "The game is still closing", "Close"));
+            }
+            Assert.Equal(app + "\n" + app + "\n", Started(root));
         }
 
         [Fact]
