@@ -101,11 +101,17 @@ namespace CyveVo.Launcher
 
         internal void Download(long done, long total)
         {
-            long bps = _meter.Sample(done);
-            // Rounds up: 1000 bytes left at 300 B/s gives (1000 + 299) / 300 = 4 s, not 3.
-            long eta = bps > 0 ? (total - done + bps - 1) / bps : -1;
-            lock (_gate) { _dlDone = done; _dlTotal = total; _speed = bps; _eta = eta; }
-            _pf.SetDownload(done, total, bps, eta);
+            // Sampled and written under the gate, so the timer and the other workers cannot come
+            // between; a count below the last one arrives late and is dropped.
+            lock (_gate)
+            {
+                if (done < _dlDone) return;
+                long bps = _meter.Sample(done);
+                // Rounds up: 1000 bytes left at 300 B/s gives (1000 + 299) / 300 = 4 s, not 3.
+                long eta = bps > 0 ? (total - done + bps - 1) / bps : -1;
+                _dlDone = done; _dlTotal = total; _speed = bps; _eta = eta;
+                _pf.SetDownload(done, total, bps, eta);
+            }
             Ui(false);
         }
 
@@ -127,22 +133,19 @@ namespace CyveVo.Launcher
                 // done = -1 marks "not downloading" so the sample below is skipped.
                 if (_state != "downloading") { done = -1; total = 0; }
                 else { done = _dlDone; total = _dlTotal; }
-            }
-            // A sample at an unchanged byte count lowers the measured speed while the connection
-            // stalls.
-            if (done >= 0 && total > 0)
-            {
-                long bps = _meter.Sample(done);
-                long eta = bps > 0 ? (total - done + bps - 1) / bps : -1;
-                bool changed;
-                lock (_gate)
+                // A sample at an unchanged byte count lowers the measured speed while the
+                // connection stalls. It is taken and written under the gate, so a worker's newer
+                // count cannot land in between.
+                if (done >= 0 && total > 0)
                 {
-                    changed = bps != _speed || eta != _eta;
+                    long bps = _meter.Sample(done);
+                    long eta = bps > 0 ? (total - done + bps - 1) / bps : -1;
+                    bool changed = bps != _speed || eta != _eta;
                     _speed = bps; _eta = eta;
+                    // The progress file is written only when speed or ETA moved, which keeps the
+                    // writes down on a steady download.
+                    if (changed) _pf.SetDownload(done, total, bps, eta);
                 }
-                // The progress file is written only when speed or ETA moved, which keeps the
-                // writes down on a steady download.
-                if (changed) _pf.SetDownload(done, total, bps, eta);
             }
             Ui(false);
         }
