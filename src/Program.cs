@@ -36,9 +36,10 @@ namespace CyveVo.Launcher
             Options o = Options.Parse(args);
             if (o.Error != null)
             {
-                // After a parse error Root is the given path or null, so the log goes to a root
-                // this run did not pick only when none was given.
-                if (!o.RootGiven) Log.TryAttach(o.Root);
+                // After a parse error Root is the given path or null. The warning goes to the
+                // default root's log (when that root exists) only when none was given, never to
+                // a root this run did not pick.
+                if (!o.RootGiven) Log.TryAttach(o.Root ?? Paths.DefaultRoot());
                 Log.Warn("usage: " + o.Error + " (exit 2)");
                 Console.Error.WriteLine("usage: " + o.Error);
                 return 2;
