@@ -562,7 +562,7 @@ namespace CyveVo.Launcher
             // only codes and logs remain.
             using (Reporter rep = new Reporter(Progress, w, false))
             {
-                rep.Status("Checking for updates...");
+                rep.Status("Getting ready...");
                 using (GameScan pre = Games.Scan(Root, Engine.GameName(Root, StateStore.TryRead(Root))))
                     if (pre.Running)
                     {
