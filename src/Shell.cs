@@ -676,7 +676,11 @@ namespace CyveVo.Launcher
                 w.Write(own, 0, own.Length);
             }
 
-            StartSelf(finisher, o.FinisherArgs(Process.GetCurrentProcess().Id, quiet), finisherDir);
+            // Only the Process handles are disposed here; the finisher keeps running on its own.
+            using (Process self = Process.GetCurrentProcess())
+            using (StartSelf(finisher, o.FinisherArgs(self.Id, quiet), finisherDir))
+            {
+            }
             Log.Info("uninstall: finisher started from " + finisherDir);
         }
 
