@@ -1,7 +1,3 @@
-using System.IO;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
-
 namespace CyveVo.Launcher
 {
 	/// <summary>

@@ -1,9 +1,3 @@
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace CyveVo.Launcher
 {
 	internal static class ManifestKey
