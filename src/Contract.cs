@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace CyveVo.Launcher
 {
-    /// <summary>Self-update constants and path rules. Plan §5, §8, §20, §21, §22.</summary>
+    /// <summary>Self-update constants and path rules.</summary>
     internal static class Paths
     {
         internal const string DefaultApi = "https://api.cyvevo.example/sf_main";
@@ -41,7 +41,7 @@ namespace CyveVo.Launcher
         internal const long MaxFileSize = 64L * 1024 * 1024 * 1024;
         internal const int MaxFiles = 100000;
         internal const long DiskReserve = 256L * 1024 * 1024;
-        internal const long LauncherCap = 256L * 1024 * 1024;  // plan §5
+        internal const long LauncherCap = 256L * 1024 * 1024;
 
         private static readonly System.Text.RegularExpressions.Regex StampRe
             = new System.Text.RegularExpressions.Regex(@"\A[A-Za-z0-9][A-Za-z0-9._-]{0,31}\z", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
@@ -53,13 +53,13 @@ namespace CyveVo.Launcher
         internal static bool IsStamp(string s) { return s != null && StampRe.IsMatch(s); }
         internal static bool IsLabKeyName(string s) { return s != null && LabKeyRe.IsMatch(s); }
 
-        /// <summary>%LOCALAPPDATA%\CyveVo, the root a plain run uses (plan §24).</summary>
+        /// <summary>%LOCALAPPDATA%\CyveVo, the root a plain run uses.</summary>
         internal static string DefaultRoot()
         {
             return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyveVo");
         }
 
-        /// <summary>The root the launcher actually works in and gives its children (plan §24). Strips a trailing separator that GetFullPath keeps, and
+        /// <summary>The root the launcher actually works in and gives its children. Strips a trailing separator that GetFullPath keeps, and
         /// for an existing folder takes the long form when one is given back.</summary>
         internal static string NormalizeDir(string dir)
         {
@@ -88,7 +88,7 @@ namespace CyveVo.Launcher
             return "Local\\CyveVo.Launcher." + Hex.Lower(h).Substring(0, 16);
         }
 
-        /// <summary>--progress argument validity (plan §18): exactly (root)\update\progress-(digits).json, one level under the update folder
+        /// <summary>--progress argument validity: exactly (root)\update\progress-(digits).json, one level under the update folder
         /// (string compare, no IO). The root folder may be named anything. Returns the normalized path on success.</summary>
         internal static string CheckProgressPath(string root, string candidate)
         {
@@ -166,7 +166,7 @@ namespace CyveVo.Launcher
             return false;
         }
 
-        /// <summary>Prefix containment ONLY, no file-system canonicalization (plan §20): folder + "\\" as a prefix, case-insensitively, plus the
+        /// <summary>Prefix containment ONLY, no file-system canonicalization: folder + "\\" as a prefix, case-insensitively, plus the
         /// pure path-math check that the combined string resolves to something under the folder.</summary>
         internal static bool ResolvesInside(string folder, string relPath)
         {
@@ -204,8 +204,8 @@ namespace CyveVo.Launcher
             return value.TrimEnd('/');
         }
 
-        /// <summary>The exact CRT quoting, MSDN's Parsing C++ Command-Line Arguments rule spelled out
-        /// (plan §3.2.1): backslashes double only when followed by a quote or the end.</summary>
+        /// <summary>The exact CRT quoting, MSDN's Parsing C++ Command-Line Arguments rule spelled out:
+        /// backslashes double only when followed by a quote or the end.</summary>
         internal static string QuoteArg(string s)
         {
             // An empty string still gets quoted, as "", so it stays one argument.
@@ -228,7 +228,7 @@ namespace CyveVo.Launcher
             return sb.ToString();
         }
 
-        /// <summary>Child re-invocation (plan §16): same image, finished args.</summary>
+        /// <summary>Child re-invocation: same image, finished args.</summary>
         internal static string JoinArgs(IList<string> args)
         {
             var sb = new System.Text.StringBuilder();

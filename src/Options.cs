@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace CyveVo.Launcher
 {
-    /// <summary>Parsed command line. Plan §10. Unknown arguments exit 2 before
+    /// <summary>Parsed command line. Unknown arguments exit 2 before
     /// anything else is touched.</summary>
     internal sealed class Options
     {
@@ -57,7 +57,7 @@ namespace CyveVo.Launcher
         internal Role GetRole()
         {
             // Checks wins over every other switch, though Validate already refuses them beside it.
-            if (SelfTest || VerifyJson != null) return Role.Checks; // decisions, not roles (plan §10)
+            if (SelfTest || VerifyJson != null) return Role.Checks; // decisions, not roles
             if (UninstallFinish) return Role.Finisher;
             if (Update != null) return Role.Updater;
             if (Relaunch) return Role.Relauncher;
@@ -95,7 +95,7 @@ namespace CyveVo.Launcher
             return a;
         }
 
-        /// <summary>The restart tail (plan §10): --relaunch and --pid when relaunching, --after-setup when given,
+        /// <summary>The restart tail: --relaunch and --pid when relaunching, --after-setup when given,
         /// then --self-updated, then the forwarding set.</summary>
         internal List<string> RestartArgs()
         {
@@ -109,7 +109,7 @@ namespace CyveVo.Launcher
             return a;
         }
 
-        /// <summary>The finisher's argv (plan §17): --uninstall-finish, --root, --pid, --quiet, --progress when the caller had one.
+        /// <summary>The finisher's argv: --uninstall-finish, --root, --pid, --quiet, --progress when the caller had one.
         /// Nothing here executes anything.</summary>
         internal List<string> FinisherArgs(int pid, bool quiet)
         {
@@ -188,7 +188,7 @@ namespace CyveVo.Launcher
             if (n > 1) return Fail(o, "more than one role");
 
             bool checks = o.SelfTest || o.VerifyJson != null;
-            // The decisions refuse everything they do not use (plan §20).
+            // The decisions refuse everything they do not use.
             if (o.SelfTest && (o.TestKey != null || o.RootGiven || o.Progress != null || o.AnyLabHook || o.Quiet || o.PidGiven || o.AfterSetup || o.SelfUpdated))
                 return Fail(o, "--selftest takes nothing else");
             if (o.VerifyJson != null && (o.RootGiven || o.Progress != null || o.AnyLabHook || o.Quiet || o.PidGiven || o.AfterSetup || o.SelfUpdated))

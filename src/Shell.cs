@@ -12,9 +12,9 @@ namespace CyveVo.Launcher
 {
     // ------------------------------------------------------------------
     // This copy, the installed copy, shortcuts, and the uninstall entry.
-    // Only the installer and the finisher touch these (SDS 10-11, 8);
+    // Only the installer and the finisher touch these;
     // only the finisher deletes the tree, and it deletes exactly the
-    // names the launcher creates, roots only (law 16).
+    // names the launcher creates, roots only.
     // ------------------------------------------------------------------
     internal static class Shell
     {
@@ -113,7 +113,7 @@ namespace CyveVo.Launcher
         internal static void WriteShellEntries(Options o, string root, long sizeBytes,
                                                string installedUtc)
         {
-            // install writes the three names again (SDS 10.4); failures are Warn
+            // install writes the three names again; failures are Warn
             string target = Path.Combine(root, "CyveVo.exe");
             string[] links = { DesktopLink(o), ProgramsLink(o) };
             for (int i = 0; i < links.Length; i++)
@@ -168,7 +168,7 @@ namespace CyveVo.Launcher
                     k.SetValue("DisplayName", "CyveVo",
                                RegistryValueKind.String);
                     k.SetValue("DisplayIcon", target + ",0", RegistryValueKind.String);
-                    // DisplayVersion has no "/" (SDS 11.7); a file without a
+                    // DisplayVersion has no "/"; a file without a
                     // full build number contributes 0, missing = 1.0.0
                     k.SetValue("DisplayVersion", InstalledVersionText(target),
                                RegistryValueKind.String);
@@ -216,7 +216,7 @@ namespace CyveVo.Launcher
 
         internal static void UpdateEstimatedSize(Options o, long totalBytes)
         {
-            // law 26: the update path also rewrites EstimatedSize (not DisplayVersion)
+            // the update path also rewrites EstimatedSize (not DisplayVersion)
             string key = AppsKey(o);
             if (key == null)
             {
@@ -316,7 +316,7 @@ namespace CyveVo.Launcher
 
         internal static void SelfCopy(string root)
         {
-            // self-copy: overwrite per SDS 8 (Move, .old backup, undo)
+            // self-copy: overwrite (Move, .old backup, undo)
             string self = SelfPath();
             string target = Path.Combine(root, "CyveVo.exe");
             // Running from the installed path itself means there is nothing to copy; the
@@ -395,12 +395,12 @@ namespace CyveVo.Launcher
             }
         }
 
-        // ---- the self-update (SDS 8) ----
+        // ---- the self-update ----
 
         internal static bool TrySelfUpdate(Ctx c, byte[] manifestJson, RootMutex mx,
                                            List<string> restartArgs)
         {
-            // self-update: runs as soon as the manifest is parsed, best-effort (law 19)
+            // self-update: runs as soon as the manifest is parsed, best-effort
             ManifestHead head = Manifest.PeekHead(manifestJson);
             LauncherEntry entry = head == null ? null : head.launcher;
             if (entry == null)
@@ -435,7 +435,7 @@ namespace CyveVo.Launcher
             }
             catch (OperationCanceledException)
             {
-                // Cancelled rolls back (law 21)
+                // Cancelled rolls back
                 throw;
             }
 
@@ -456,13 +456,13 @@ namespace CyveVo.Launcher
                 Directory.CreateDirectory(c.Root);
                 FileUtil.DeleteFile(newPath);
                 FileUtil.WriteThrough(newPath, newBytes);
-                // self-update: refuse a launcher bearing an older version (law 30)
+                // self-update: refuse a launcher bearing an older version
                 Version newVersion = FileVersionOf(newPath);
                 Version self = SelfVersion();
                 // An unreadable version counts as lower, so a download without version info is
                 // never installed.
                 bool lower = newVersion == null || newVersion < self;
-                // law 30: the SAME version with DIFFERENT bytes is refused as well
+                // the SAME version with DIFFERENT bytes is refused as well
                 bool sameVersionOtherBytes = !lower && newVersion == self &&
                                              File.Exists(target);
                 if (lower || sameVersionOtherBytes)
@@ -526,7 +526,7 @@ namespace CyveVo.Launcher
                 return false;
             }
 
-            // swap: log line with the new version and hand-off (deviation 3)
+            // swap: log line with the new version and hand-off
             v = FileVersionOf(target);
             // The mutex is released before the new launcher starts so that it can take the root;
             // if the start fails, the mutex is taken back at the end with a zero wait.
@@ -543,7 +543,7 @@ namespace CyveVo.Launcher
             }
             catch (Exception e)
             {
-                // deviation 3: the undo — put this launcher back, re-take the mutex
+                // the undo — put this launcher back, re-take the mutex
                 Log.Error("self-update: the new launcher did not start: " + e.GetType().Name +
                           ": " + e.Message + "; putting launcher 1.0.0 back");
             }
@@ -579,7 +579,7 @@ namespace CyveVo.Launcher
             return false;
         }
 
-        // ---- the launch hand-off (SDS 16.4) ----
+        // ---- the launch hand-off ----
 
         internal static Process StartSelf(string exe, IList<string> args, string workDir)
         {
@@ -590,7 +590,7 @@ namespace CyveVo.Launcher
                 });
         }
 
-        // ---- the uninstall hand-off and the finisher (SDS 11.2-11.5) ----
+        // ---- the uninstall hand-off and the finisher ----
 
         internal static string TempBase(Options o, string root)
         {
@@ -641,7 +641,7 @@ namespace CyveVo.Launcher
 
         internal static void HandOffUninstall(Options o, string root, bool quiet)
         {
-            // uninstall: hand off (SDS 11.3)
+            // uninstall: hand off
             RemoveShellEntries(o, root);
             string tempBase = TempBase(o, root);
             string finisherDir = null;
@@ -686,7 +686,7 @@ namespace CyveVo.Launcher
 
         internal static int Finish(Options o, string root)
         {
-            // the finisher: wait, lock check, strict deletion (SDS 11.4, law 16)
+            // the finisher: wait, lock check, strict deletion
             Log.Disable();
             List<string> lines = new List<string>();
             string logBase = FinisherLogBase(SelfPath());
@@ -774,7 +774,7 @@ namespace CyveVo.Launcher
 
                     try
                     {
-                        // the fixed folder disappears only when empty (law 16)
+                        // the fixed folder disappears only when empty
                         if (Directory.Exists(root) && IsEmptyDir(root))
                         {
                             // A non-recursive delete fails on anything left over, so files that
@@ -824,7 +824,7 @@ namespace CyveVo.Launcher
 
         private static List<string> DeleteOwnNames(string root)
         {
-            // deleted: the fixed roster only (law 16); returns the names still standing
+            // deleted: the fixed roster only; returns the names still standing
             List<string> failed = new List<string>();
             if (!Directory.Exists(root))
             {
@@ -888,7 +888,7 @@ namespace CyveVo.Launcher
 
         private static void WriteUninstallLog(string dir, List<string> lines)
         {
-            // the very line format of law 14, after the lock
+            // the uninstall log's line format, after the lock
             try
             {
                 StringBuilder sb = new StringBuilder();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace CyveVo.Launcher
 {
     // ------------------------------------------------------------------
-    // The state file (SDS 7) — serialized and read back by the launcher
+    // The state file — serialized and read back by the launcher
     // alone, so only the launcher's own subset has to be read.
     // ------------------------------------------------------------------
     internal sealed class StateData
