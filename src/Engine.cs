@@ -8,76 +8,76 @@ namespace CyveVo.Launcher
 {
     internal static class Engine
     {
-        internal static EngineResult Run(Ctx c, string T, StateData state)
+        internal static EngineResult Run(Ctx c, string stamp, StateData state)
         {
-            try { return RunCore(c, T, state); }
+            try { return RunCore(c, stamp, state); }
             catch (IOException e) { Log.Error("filesystem: " + e.GetType().Name + ": " + e.Message); throw new LauncherFail(11, "filesystem"); }
             catch (UnauthorizedAccessException e) { Log.Error("filesystem: " + e.GetType().Name + ": " + e.Message); throw new LauncherFail(11, "filesystem"); }
         }
 
-        private static EngineResult RunCore(Ctx c, string T, StateData state)
+        private static EngineResult RunCore(Ctx c, string stamp, StateData state)
         {
             string root = c.Root;
-            c.Rep.SetStamp(T);
-            string appDir = Paths.AppDir(root, T);
-            string partial = Paths.PartialDir(root, T);
+            c.Rep.SetStamp(stamp);
+            string appDir = Paths.AppDir(root, stamp);
+            string partial = Paths.PartialDir(root, stamp);
 
             c.Rep.State("checking");
             byte[] fleetJsonBytes, fleetSig;
-            ManifestDoc doc = Step0(c, T, out fleetJsonBytes, out fleetSig);
+            ManifestDoc doc = FetchManifest(c, stamp, out fleetJsonBytes, out fleetSig);
             if (doc == null)
             {
-                LocalManifest lc = LocalManifest.Load(appDir, c.Key, T);
-                if (lc == null) { Log.Error("app-" + T + " is complete but its manifest copy does not verify"); throw new LauncherFail(5, "local manifest copy"); }
+                LocalManifest lc = LocalManifest.Load(appDir, c.Key, stamp);
+                if (lc == null) { Log.Error("app-" + stamp + " is complete but its manifest copy does not verify"); throw new LauncherFail(5, "local manifest copy"); }
                 doc = lc.Doc;
             }
             bool complete = File.Exists(Path.Combine(appDir, ".complete"));
             if (complete)
             {
                 byte[] localJson = FileUtil.ReadCapped(Path.Combine(appDir, ".manifest.json"), 33554432L);
-                if (fleetJsonBytes == null || FileUtil.BytesEqual(localJson, fleetJsonBytes)) { PointCurrent(root, state, T); Log.Info("app-" + T + " is already complete: nothing to download"); return new EngineResult { Stamp = T, Doc = doc, AppDir = appDir }; }
-                Log.Warn("app-" + T + " is complete but its manifest differs from the fleet's: rebuilding it");
+                if (fleetJsonBytes == null || FileUtil.BytesEqual(localJson, fleetJsonBytes)) { PointCurrent(root, state, stamp); Log.Info("app-" + stamp + " is already complete: nothing to download"); return new EngineResult { Stamp = stamp, Doc = doc, AppDir = appDir }; }
+                Log.Warn("app-" + stamp + " is complete but its manifest differs from the fleet's: rebuilding it");
             }
 
             c.Rep.State("preparing");
             OldIndex old = new OldIndex();
-            // The current build joins the reuse sources only if it differs from T, is complete,
-            // and its manifest copy verifies.
-            if (state.Current != "" && state.Current != T && StateStore.IsComplete(root, state.Current))
+            // The current build joins the reuse sources only if it differs from the stamp, is
+            // complete, and its manifest copy verifies.
+            if (state.Current != "" && state.Current != stamp && StateStore.IsComplete(root, state.Current))
             {
                 LocalManifest oc = LocalManifest.Load(Paths.AppDir(root, state.Current), c.Key, state.Current);
                 if (oc != null) old.Add(oc); else Log.Warn("current app-" + state.Current + " has no verifying manifest copy; not used as a source");
             }
             if (complete)
             {
-                LocalManifest mine = LocalManifest.Load(appDir, c.Key, T);
+                LocalManifest mine = LocalManifest.Load(appDir, c.Key, stamp);
                 if (mine != null) old.Add(mine);
             }
             if (Directory.Exists(appDir) && !complete)
             {
                 // A link at the incomplete folder is deleted without recursion, so the folder it
                 // points to is left intact.
-                if (FileUtil.IsReparse(new DirectoryInfo(appDir))) { Log.Warn("the incomplete app-" + T + " is a junction or link: removing the link, not its target"); Directory.Delete(appDir, false); }
+                if (FileUtil.IsReparse(new DirectoryInfo(appDir))) { Log.Warn("the incomplete app-" + stamp + " is a junction or link: removing the link, not its target"); Directory.Delete(appDir, false); }
             }
             if (Directory.Exists(appDir) && !complete)
             {
                 // When a .partial already exists, the incomplete folder is deleted rather than
                 // merged into it. Otherwise it is renamed to become the resume point.
-                if (Directory.Exists(partial)) { Log.Info("deleting the incomplete app-" + T + " (a .partial exists)"); if (!FileUtil.TryDeleteTree(appDir, "incomplete app-" + T)) throw new LauncherFail(11, "delete incomplete app folder"); }
-                else { Log.Info("renaming the incomplete app-" + T + " to .partial"); MoveDir(appDir, partial); }
+                if (Directory.Exists(partial)) { Log.Info("deleting the incomplete app-" + stamp + " (a .partial exists)"); if (!FileUtil.TryDeleteTree(appDir, "incomplete app-" + stamp)) throw new LauncherFail(11, "delete incomplete app folder"); }
+                else { Log.Info("renaming the incomplete app-" + stamp + " to .partial"); MoveDir(appDir, partial); }
             }
-            if (Directory.Exists(partial) && FileUtil.IsReparse(new DirectoryInfo(partial))) { Log.Warn("app-" + T + ".partial is a junction or link: removing the link, not its target"); Directory.Delete(partial, false); }
+            if (Directory.Exists(partial) && FileUtil.IsReparse(new DirectoryInfo(partial))) { Log.Warn("app-" + stamp + ".partial is a junction or link: removing the link, not its target"); Directory.Delete(partial, false); }
 
             List<FilePlan> plans = Plan(c, doc, partial, old);
-            // The longest absolute path is root, a separator, "app-T.partial", a separator, then
-            // the manifest's longest relative path. For example, with a 30-character root and an
-            // 8-character T that is 30 + 1 + 20 + 1 + longest, so the relative paths get 195
+            // The longest absolute path is root, a separator, "app-<stamp>.partial", a separator,
+            // then the manifest's longest relative path. For example, with a 30-character root and an
+            // 8-character stamp that is 30 + 1 + 20 + 1 + longest, so the relative paths get 195
             // characters before 248 is reached. The check runs before anything is written, so an
             // install that could never finish fails early.
-            int longest = root.Length + 1 + ("app-" + T + ".partial").Length + 1 + Manifest.LongestPath(doc);
+            int longest = root.Length + 1 + ("app-" + stamp + ".partial").Length + 1 + Manifest.LongestPath(doc);
             if (longest >= 248) { Log.Error("path length " + longest + " would reach 248"); throw new LauncherFail(11, "path length"); }
 
-            DiskCheck(c, plans, state, T);
+            DiskCheck(c, plans, state, stamp);
             Directory.CreateDirectory(partial);
             Log.TryAttach(root);
             CleanExtras(partial, doc);
@@ -102,7 +102,7 @@ namespace CyveVo.Launcher
             }
             // A refused hard link turns a file that needed no space into one written in full, so
             // the disk is checked again before anything is filled.
-            if (restart) DiskCheck(c, plans, state, T);
+            if (restart) DiskCheck(c, plans, state, stamp);
 
             List<FilePlan> placed = plans.FindAll(delegate(FilePlan p) { return !p.Link; });
             string[] targets = new string[doc.files.Length];
@@ -160,33 +160,33 @@ namespace CyveVo.Launcher
             FileUtil.WriteThrough(Path.Combine(partial, ".manifest.sig"), fleetSig);
             // The old complete folder is removed only after the new one is fully verified, so a
             // failure before this point leaves it usable.
-            if (complete && !FileUtil.TryDeleteTree(appDir, "the differing complete app-" + T)) throw new LauncherFail(11, "delete differing app folder");
+            if (complete && !FileUtil.TryDeleteTree(appDir, "the differing complete app-" + stamp)) throw new LauncherFail(11, "delete differing app folder");
             MoveDir(partial, appDir);
-            StateStore.WriteComplete(appDir, T);
-            if (state.Current != "" && state.Current != T) state.Previous = state.Current;
-            state.Current = T;
+            StateStore.WriteComplete(appDir, stamp);
+            if (state.Current != "" && state.Current != stamp) state.Previous = state.Current;
+            state.Current = stamp;
             state.LastFullVerifyUtc = StateStore.NowUtc();
             SaveState(root, state);
             Shell.UpdateEstimatedSize(c.Opt, doc.totalBytes);
-            Log.Info("installed app-" + T + ": downloaded " + stats.Downloaded + " bytes, copied " + stats.Copied + " bytes, linked " + stats.Linked + " files");
-            return new EngineResult { Stamp = T, Doc = doc, AppDir = appDir };
+            Log.Info("installed app-" + stamp + ": downloaded " + stats.Downloaded + " bytes, copied " + stats.Copied + " bytes, linked " + stats.Linked + " files");
+            return new EngineResult { Stamp = stamp, Doc = doc, AppDir = appDir };
         }
 
-        internal static ManifestDoc Step0(Ctx c, string T, out byte[] fleetJson, out byte[] fleetSig)
+        internal static ManifestDoc FetchManifest(Ctx c, string stamp, out byte[] fleetJson, out byte[] fleetSig)
         {
             fleetJson = null; fleetSig = null;
-            ManifestPair mp = Fetch.Manifest(c.Http, c.Cdn, T, c.Cancel);
+            ManifestPair mp = Fetch.Manifest(c.Http, c.Cdn, stamp, c.Cancel);
             if (mp.FailCode != 0)
             {
-                Log.Warn("no manifest for " + T + ": " + mp.Why);
+                Log.Warn("no manifest for " + stamp + ": " + mp.Why);
                 // Fail codes 3 and 4 fall back to the local copy only when the folder is already
                 // complete. Any other failure, or no complete folder, stops the run.
-                if ((mp.FailCode == 3 || mp.FailCode == 4) && File.Exists(Path.Combine(Paths.AppDir(c.Root, T), ".complete"))) return null;
+                if ((mp.FailCode == 3 || mp.FailCode == 4) && File.Exists(Path.Combine(Paths.AppDir(c.Root, stamp), ".complete"))) return null;
                 throw new LauncherFail(mp.FailCode, mp.Why);
             }
             // The signature must be exactly 384 bytes and must verify with the launcher's key
             // before anything in the manifest is read.
-            if (mp.Sig.Length != 384 || !Manifest.Verify(mp.Json, mp.Sig, c.Key)) { Log.Error("manifest signature refused for " + T); throw new LauncherFail(5, "signature"); }
+            if (mp.Sig.Length != 384 || !Manifest.Verify(mp.Json, mp.Sig, c.Key)) { Log.Error("manifest signature refused for " + stamp); throw new LauncherFail(5, "signature"); }
             // The self-update is offered only a signed manifest. It gets a chance before the
             // format check, so a newer launcher can take over a format this one cannot read.
             if (c.SelfUpdate != null && c.SelfUpdate(mp.Json)) throw new SelfUpdatedRestart();
@@ -199,20 +199,20 @@ namespace CyveVo.Launcher
             string reason = Manifest.Validate(doc);
             // The stamp inside the signed manifest must equal the one requested, so a validly
             // signed manifest for another build is refused.
-            if (reason == null && doc.stamp != T) reason = "stamp " + Log.Ascii(doc.stamp) + " is not the stamp asked for";
-            if (reason == null) reason = Manifest.CheckResolve(doc, Paths.PartialDir(c.Root, T));
+            if (reason == null && doc.stamp != stamp) reason = "stamp " + Log.Ascii(doc.stamp) + " is not the stamp asked for";
+            if (reason == null) reason = Manifest.CheckResolve(doc, Paths.PartialDir(c.Root, stamp));
             if (reason != null) { Log.Error("manifest refused: " + reason); throw new LauncherFail(5, reason); }
             fleetJson = mp.Json; fleetSig = mp.Sig;
             return doc;
         }
 
-        private static void PointCurrent(string root, StateData state, string T)
+        private static void PointCurrent(string root, StateData state, string stamp)
         {
-            if (state.Current == T) return;
+            if (state.Current == stamp) return;
             if (state.Current != "") state.Previous = state.Current;
-            state.Current = T;
+            state.Current = stamp;
             SaveState(root, state);
-            Log.Info("state.json now points at " + T + " (previous " + state.Previous + ")");
+            Log.Info("state.json now points at " + stamp + " (previous " + state.Previous + ")");
         }
 
         internal static void SaveState(string root, StateData s)
@@ -342,7 +342,7 @@ namespace CyveVo.Launcher
             return plans;
         }
 
-        private static void DiskCheck(Ctx c, List<FilePlan> plans, StateData state, string T)
+        private static void DiskCheck(Ctx c, List<FilePlan> plans, StateData state, string stamp)
         {
             // A 256 MiB margin is added on top of the bytes still to be written. Linked files need
             // no space, and a file marked for removal counts at its full size.
@@ -368,7 +368,7 @@ namespace CyveVo.Launcher
                     if (state.Current != "" && StringComparer.OrdinalIgnoreCase.Equals(n, "app-" + state.Current)) continue;
                     // The current build, the target build and its .partial, and every folder a
                     // running game uses are never deleted for space.
-                    if (StringComparer.OrdinalIgnoreCase.Equals(n, "app-" + T) || StringComparer.OrdinalIgnoreCase.Equals(n, "app-" + T + ".partial") || games.Folders.Contains(n)) continue;
+                    if (StringComparer.OrdinalIgnoreCase.Equals(n, "app-" + stamp) || StringComparer.OrdinalIgnoreCase.Equals(n, "app-" + stamp + ".partial") || games.Folders.Contains(n)) continue;
                     if (FileUtil.TryDeleteTree(d.FullName, n)) Log.Info("deleted " + n + " for disk space");
                 }
             games.Dispose();

@@ -383,7 +383,7 @@ namespace CyveVo.Launcher
                             byte[] j, s;
                             // Only the manifest's total size is kept here, for the install
                             // question.
-                            ManifestDoc m = Engine.Step0(c, wc.Fleet, out j, out s);
+                            ManifestDoc m = Engine.FetchManifest(c, wc.Fleet, out j, out s);
                             if (m != null) total = m.totalBytes;
                             break;
                         }
