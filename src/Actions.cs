@@ -57,7 +57,7 @@ namespace CyveVo.Launcher
             // HttpClient's own timeout is disabled because Get enforces the header, stall and
             // total bounds itself.
             _client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
-            _client.DefaultRequestHeaders.UserAgent.ParseAdd("CyveVoLauncher/1.0.0");
+            _client.DefaultRequestHeaders.UserAgent.ParseAdd(LauncherVersion.UserAgent);
         }
 
         public void Dispose()
@@ -251,7 +251,7 @@ namespace CyveVo.Launcher
             {
                 // Headers, each read and the whole request are each bounded at 10 s, and the
                 // answer may be at most 256 KiB.
-                GetResult r = http.Get(url, 256L * 1024, 10000, 10000, 10000, ct, null);
+                GetResult r = http.Get(url, Paths.WorldConfigCap, 10000, 10000, 10000, ct, null);
                 if (r.Kind == GetKind.Cancelled) throw new OperationCanceledException();
                 if (r.Kind == GetKind.Ok)
                 {
@@ -308,14 +308,14 @@ namespace CyveVo.Launcher
 
             // The small signature is fetched first. If it is unavailable, the up to 32 MiB
             // manifest is never requested.
-            GetResult sig = GetWithRetries(http, dir + "manifest.sig", 4096, ct);
+            GetResult sig = GetWithRetries(http, dir + "manifest.sig", Paths.SigCap, ct);
             if (sig.Kind != GetKind.Ok)
             {
                 m.FailCode = FailOf(sig);
                 m.Why = "manifest.sig " + sig.Describe();
                 return m;
             }
-            GetResult json = GetWithRetries(http, dir + "manifest.json", 32L * 1024 * 1024, ct);
+            GetResult json = GetWithRetries(http, dir + "manifest.json", Paths.ManifestCap, ct);
             if (json.Kind != GetKind.Ok)
             {
                 m.FailCode = FailOf(json);

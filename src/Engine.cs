@@ -34,7 +34,7 @@ namespace CyveVo.Launcher
             bool complete = File.Exists(Path.Combine(appDir, ".complete"));
             if (complete)
             {
-                byte[] localJson = FileUtil.ReadCapped(Path.Combine(appDir, ".manifest.json"), 33554432L);
+                byte[] localJson = FileUtil.ReadCapped(Path.Combine(appDir, ".manifest.json"), Paths.ManifestCap);
                 if (fleetJsonBytes == null || FileUtil.BytesEqual(localJson, fleetJsonBytes)) { PointCurrent(root, state, stamp); Log.Info("app-" + stamp + " is already complete: nothing to download"); return new EngineResult { Stamp = stamp, Doc = doc, AppDir = appDir }; }
                 Log.Warn("app-" + stamp + " is complete but its manifest differs from the fleet's: rebuilding it");
             }
@@ -110,7 +110,7 @@ namespace CyveVo.Launcher
             Dictionary<string, List<ChunkSrc>> sources = new Dictionary<string, List<ChunkSrc>>(StringComparer.Ordinal);
             foreach (FilePlan f in placed)
                 for (int i = 0; i < f.Have.Length; i++)
-                    if (f.Have[i]) AddSrc(sources, f.F.chunks[i], f.Target, (long)i * 1048576L);
+                    if (f.Have[i]) AddSrc(sources, f.F.chunks[i], f.Target, (long)i * Paths.ChunkSize);
             Fill(c, placed, targets, old, sources, stats, true);
 
             c.Rep.State("verifying");
@@ -142,7 +142,7 @@ namespace CyveVo.Launcher
                 // chunks can serve.
                 foreach (FilePlan f in plans)
                     if (!reFetch.Contains(f.Index))
-                        for (int i = 0; i < f.F.chunks.Length; i++) AddSrc(sources2, f.F.chunks[i], f.Target, (long)i * 1048576L);
+                        for (int i = 0; i < f.F.chunks.Length; i++) AddSrc(sources2, f.F.chunks[i], f.Target, (long)i * Paths.ChunkSize);
                 // Its announce is false, so the state shown stays "verifying" during this refetch.
                 Fill(c, linked, targets, old, sources2, stats, false);
                 List<FilePlan> bad2 = VerifyFiles(c, linked);
@@ -186,7 +186,7 @@ namespace CyveVo.Launcher
             }
             // The signature must be exactly 384 bytes and must verify with the launcher's key
             // before anything in the manifest is read.
-            if (mp.Sig.Length != 384 || !Manifest.Verify(mp.Json, mp.Sig, c.Key)) { Log.Error("manifest signature refused for " + stamp); throw new LauncherFail(5, "signature"); }
+            if (mp.Sig.Length != Paths.SigLength || !Manifest.Verify(mp.Json, mp.Sig, c.Key)) { Log.Error("manifest signature refused for " + stamp); throw new LauncherFail(5, "signature"); }
             // The self-update is offered only a signed manifest. It gets a chance before the
             // format check, so a newer launcher can take over a format this one cannot read.
             if (c.SelfUpdate != null && c.SelfUpdate(mp.Json)) throw new SelfUpdatedRestart();
@@ -328,7 +328,7 @@ namespace CyveVo.Launcher
                         {
                             c.Cancel.ThrowIfCancellationRequested();
                             int len = Manifest.ChunkLength(p.F.size, i);
-                            long off = i * 1048576L;
+                            long off = i * Paths.ChunkSize;
                             // The scan stops at the first chunk that runs past the existing
                             // length. Later chunks cannot be present in a shorter file.
                             if (off + len > p.ExistingLen) break;
@@ -346,7 +346,7 @@ namespace CyveVo.Launcher
         {
             // A 256 MiB margin is added on top of the bytes still to be written. Linked files need
             // no space, and a file marked for removal counts at its full size.
-            long need = 268435456L;
+            long need = Paths.DiskReserve;
             foreach (FilePlan p in plans)
             {
                 if (p.Link) continue;
@@ -448,7 +448,7 @@ namespace CyveVo.Launcher
                     pending[p.Index]++;
                     string h = p.F.chunks[i];
                     if (old.Chunks.ContainsKey(h) || sources.ContainsKey(h)) reuse.Add(new KeyValuePair<FilePlan, long>(p, i));
-                    else AddJob(jobs, h, Manifest.ChunkLength(p.F.size, i), p.Index, i * 1048576L);
+                    else AddJob(jobs, h, Manifest.ChunkLength(p.F.size, i), p.Index, i * Paths.ChunkSize);
                 }
             long downloadTotal = 0;
             foreach (DlJob j in jobs.Values) downloadTotal += j.Length;
@@ -485,7 +485,7 @@ namespace CyveVo.Launcher
                         long i = kv.Value;
                         string h = p.F.chunks[i];
                         int len = Manifest.ChunkLength(p.F.size, i);
-                        long off = i * 1048576L;
+                        long off = i * Paths.ChunkSize;
                         byte[] data = null;
                         List<ChunkSrc> cand;
                         if (old.Chunks.TryGetValue(h, out cand)) data = ReadVerified(reader, cand, len, h);
@@ -598,7 +598,7 @@ namespace CyveVo.Launcher
             Dictionary<string, List<ChunkSrc>> sources = new Dictionary<string, List<ChunkSrc>>(StringComparer.Ordinal);
             foreach (FilePlan p in plans)
                 if (!bad2.Contains(p.Index))
-                    for (int i = 0; i < p.F.chunks.Length; i++) AddSrc(sources, p.F.chunks[i], p.Target, (long)i * 1048576L);
+                    for (int i = 0; i < p.F.chunks.Length; i++) AddSrc(sources, p.F.chunks[i], p.Target, (long)i * Paths.ChunkSize);
             OldIndex old = new OldIndex();
             // Only a complete previous build with a verifying manifest is used as a chunk source.
             if (state.Previous != "" && state.Previous != stamp && StateStore.IsComplete(c.Root, state.Previous))

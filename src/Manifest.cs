@@ -123,7 +123,7 @@ namespace CyveVo.Launcher {
         internal static long ChunkCount(long size) {
             // Rounds up to whole 1 MiB chunks, e.g. 1048577 bytes gives 2 chunks and 0 bytes gives
             // none.
-            return size <= 0 ? 0 : (size + 1048576 - 1) / 1048576;
+            return size <= 0 ? 0 : (size + Paths.ChunkSize - 1) / Paths.ChunkSize;
         }
 
         /// <summary>
@@ -131,9 +131,9 @@ namespace CyveVo.Launcher {
         /// past the end gives zero or less.
         /// </summary>
         internal static int ChunkLength(long size, long index) {
-            long start = index * 1048576;
+            long start = index * Paths.ChunkSize;
             long rest = size - start;
-            return (int)Math.Min(1048576L, rest);
+            return (int)Math.Min(Paths.ChunkSize, rest);
         }
 
         static bool Printable(string s, int max) {
@@ -153,8 +153,8 @@ namespace CyveVo.Launcher {
             if (!Paths.IsStamp(m.stamp)) { return "stamp rule"; }
             if (!Printable(m.builtUtc, 64)) { return "builtUtc"; }
             if (!Printable(m.publishedUtc, 64)) { return "publishedUtc"; }
-            if (m.chunkSize != 1048576) { return "chunkSize"; }
-            if (m.files == null || m.files.Length < 1 || m.files.Length > 100000) {
+            if (m.chunkSize != Paths.ChunkSize) { return "chunkSize"; }
+            if (m.files == null || m.files.Length < 1 || m.files.Length > Paths.MaxFiles) {
                 return "file count";
             }
             if (m.fileCount != m.files.Length) { return "fileCount"; }
@@ -179,7 +179,7 @@ namespace CyveVo.Launcher {
                 exact.Add(f.path);
                 // The upper bound is 64 GiB per file, so the running total stays far from long
                 // overflow with at most 100000 files.
-                if (f.size < 0 || f.size > 68719476736L) { return "size: " + f.path; }
+                if (f.size < 0 || f.size > Paths.MaxFileSize) { return "size: " + f.path; }
                 if (!Hex.Is64(f.sha256)) { return "sha256: " + f.path; }
                 if (f.chunks == null || f.chunks.Length != ChunkCount(f.size)) {
                     return "chunk count: " + f.path;
@@ -224,7 +224,7 @@ namespace CyveVo.Launcher {
                 return "exe";
             }
             if (m.launcher != null) {
-                if (m.launcher.size < 1 || m.launcher.size > 268435456L
+                if (m.launcher.size < 1 || m.launcher.size > Paths.LauncherCap
                     || !Hex.Is64(m.launcher.sha256)) {
                     return "launcher entry";
                 }
@@ -265,12 +265,12 @@ namespace CyveVo.Launcher {
             // Reads are capped at 32 MiB for the manifest and 4 KiB for the signature, so
             // oversized files are refused before parsing.
             byte[] bytes = FileUtil.ReadCapped(Path.Combine(dir, ".manifest.json"),
-                33554432);
-            byte[] sig = FileUtil.ReadCapped(Path.Combine(dir, ".manifest.sig"), 4096);
+                Paths.ManifestCap);
+            byte[] sig = FileUtil.ReadCapped(Path.Combine(dir, ".manifest.sig"), Paths.SigCap);
             if (bytes == null || sig == null) { return null; }
             // The signature is checked over the raw bytes before any JSON is read, so nothing
             // unsigned reaches the parsers.
-            if (sig.Length != 384 || !Manifest.Verify(bytes, sig, key)) { return null; }
+            if (sig.Length != Paths.SigLength || !Manifest.Verify(bytes, sig, key)) { return null; }
             ManifestHead head = Manifest.PeekHead(bytes);
             // The format is probed first, so a signed manifest of another format is refused here
             // before the full read.
@@ -288,7 +288,7 @@ namespace CyveVo.Launcher {
         internal static string PeekExeName(string dir) {
             try {
                 byte[] bytes = FileUtil.ReadCapped(Path.Combine(dir, ".manifest.json"),
-                    33554432);
+                    Paths.ManifestCap);
                 if (bytes == null) { return null; }
                 // Used without a signature check, so the result is only a display name and the
                 // same rules as Validate's exe test are applied.

@@ -71,7 +71,7 @@ namespace CyveVo.Launcher
             // The uninstall log goes into the install only while a valid state file is there.
             bool install = role != Role.Checks && (role != Role.Uninstall || StateStore.IsValidStateFile(o.Root));
             Log.SetRoot(o.Root, install);
-            Log.Info("launcher 1.0.0 role " + role.ToString() + " args: " + Paths.JoinArgs(args));
+            Log.Info("launcher " + LauncherVersion.Text + " role " + role.ToString() + " args: " + Paths.JoinArgs(args));
             KeyPair key = KeyPair.Embedded();
             if (o.TestKey != null)
             {

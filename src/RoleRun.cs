@@ -26,7 +26,7 @@ namespace CyveVo.Launcher
             Ctx c = new Ctx();
             c.Opt = O; c.Root = Root; c.Rep = rep; c.Http = Http; c.Key = Key;
             c.Cancel = ct; c.FakeFree = O.FakeFree;
-            c.Api = O.Api ?? "https://api.cyvevo.example/sf_main";
+            c.Api = O.Api ?? Paths.DefaultApi;
             c.Cdn = O.Cdn ?? "https://cdn.cyvevo.example";
             return c;
         }

@@ -38,7 +38,7 @@ namespace CyveVo.Launcher
 
         internal static Version SelfVersion()
         {
-            return Version.Parse("1.0.0.0");
+            return Version.Parse(LauncherVersion.File);
         }
 
         internal static Version FileVersionOf(string path)
@@ -200,7 +200,7 @@ namespace CyveVo.Launcher
         {
             Version v = File.Exists(exe) ? FileVersionOf(exe) : null;
             // Example: file version 2.3.-1.0 gives "2.3.0"; the private part is never shown.
-            return v == null ? "1.0.0" :
+            return v == null ? LauncherVersion.Text :
                 v.Major.ToString() + "." + v.Minor.ToString() + "." +
                 Math.Max(0, v.Build).ToString();
         }
@@ -371,7 +371,7 @@ namespace CyveVo.Launcher
                     movedAside = true;
                 }
                 File.Move(newPath, target);
-                Log.Info("self-copy: launcher 1.0.0 written to the root");
+                Log.Info("self-copy: launcher " + LauncherVersion.Text + " written to the root");
             }
             catch (Exception e)
             {
@@ -411,7 +411,7 @@ namespace CyveVo.Launcher
             // The hash must be 64 hex characters, and the size must be between 1 byte and
             // 268435456 bytes (256 MiB).
             if (!Hex.Is64(entry.sha256) || entry.size < 1 ||
-                entry.size > 268435456L)
+                entry.size > Paths.LauncherCap)
             {
                 Log.Warn("self-update: the launcher entry breaks its rules; ignored");
                 return false;
@@ -441,7 +441,7 @@ namespace CyveVo.Launcher
 
             if (newBytes == null)
             {
-                Log.Warn("self-update: download failed; carrying on with launcher 1.0.0");
+                Log.Warn("self-update: download failed; carrying on with launcher " + LauncherVersion.Text);
                 c.Rep.Status("Checking for updates...");
                 return false;
             }
@@ -505,7 +505,7 @@ namespace CyveVo.Launcher
             catch (Exception e)
             {
                 Log.Warn("self-update failed: " + e.GetType().Name + ": " + e.Message +
-                         "; carrying on with launcher 1.0.0");
+                         "; carrying on with launcher " + LauncherVersion.Text);
                 try
                 {
                     if (movedAside)
@@ -545,7 +545,7 @@ namespace CyveVo.Launcher
             {
                 // the undo — put this launcher back, re-take the mutex
                 Log.Error("self-update: the new launcher did not start: " + e.GetType().Name +
-                          ": " + e.Message + "; putting launcher 1.0.0 back");
+                          ": " + e.Message + "; putting launcher " + LauncherVersion.Text + " back");
             }
 
             try
@@ -556,7 +556,7 @@ namespace CyveVo.Launcher
                 {
                     FileUtil.DeleteFile(target);
                     File.Move(oldPath, target);
-                    Log.Info("self-update: launcher 1.0.0 is back as CyveVo.exe");
+                    Log.Info("self-update: launcher " + LauncherVersion.Text + " is back as CyveVo.exe");
                 }
             }
             catch (Exception e)

@@ -35,8 +35,8 @@ namespace CyveVo.Launcher
             sb.Append("]");
             sb.Append(",\"lastGood\":").Append(Json.Str(LastGood));
             sb.Append(",\"lastFullVerifyUtc\":").Append(Json.Str(LastFullVerifyUtc));
-            // The version written here is the fixed text "1.0.0", not read from the file.
-            sb.Append(",\"launcherVersion\":").Append(Json.Str("1.0.0"));
+            // The version written here is the fixed LauncherVersion.Text, not read from the file.
+            sb.Append(",\"launcherVersion\":").Append(Json.Str(LauncherVersion.Text));
             sb.Append(",\"installedUtc\":").Append(Json.Str(InstalledUtc));
             // The trailing newline ends the file.
             sb.Append("}\n");
