@@ -204,7 +204,7 @@ namespace CyveVo.Launcher
             Native.AllowForeground(p.Id);
             // Released before the wait below, so the next launcher may update while this one stays
             // to close the window.
-            mx.Release(); // the next launcher may update from here on, while this one stays to close the window
+            mx.Release();
             Log.Info("started " + doc.exe + " (pid " + p.Id + ") from " + Path.GetFileName(appDir));
             Stopwatch sw = Stopwatch.StartNew();
             // Up to 15 s for the game to show a window, bringing it to the front; an exit, or an
@@ -447,8 +447,7 @@ namespace CyveVo.Launcher
                     }
                     // Setup ends here: the installed launcher carries on with its own arguments,
                     // and this process exits 0 without End.
-                    Process p = Shell.StartSelf(Path.Combine(Root, "CyveVo.exe"), O.SetupChildArgs(), Root);
-                    using (p) { }
+                    using (Shell.StartSelf(Path.Combine(Root, "CyveVo.exe"), O.SetupChildArgs(), Root)) { }
                     Log.Info("setup: started the installed launcher with --after-setup; exit 0");
                     return 0;
                 }
@@ -482,7 +481,6 @@ namespace CyveVo.Launcher
         {
             using (Reporter rep = new Reporter(Progress, w, false))
             {
-                // A running game ends the repair with code 10 before the root lock is taken.
                 ProgressFile.DeleteOld(Root, O.Progress);
                 // A running game ends the repair with exit 10 before the root lock changes anything.
                 using (GameScan pre = Games.Scan(Root, Engine.GameName(Root, StateStore.TryRead(Root))))
