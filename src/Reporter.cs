@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
 using System.Threading;
 
 namespace CyveVo.Launcher
