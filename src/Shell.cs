@@ -471,7 +471,7 @@ namespace CyveVo.Launcher
                              (newVersion == null ? "?" : newVersion.ToString()) +
                              (sameVersionOtherBytes
                                   ? " has the same version as running " + self +
-                                        " but other bytes; discarded (law 30)"
+                                        " but other bytes; discarded"
                                   : " is lower than running " + self + "; discarded"));
                     FileUtil.DeleteFile(newPath);
                     c.Rep.Status("Checking for updates...");
