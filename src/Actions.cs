@@ -552,7 +552,7 @@ internal static class ChunkDownloader
 
                             // A real body or an over-cap body means the CDN answered with content,
                             // which ends as code 5. An HTTP status answer ends as code 4.
-                            bool cdn5 = r.Kind == GetKind.Ok || r.Kind == GetKind.TooBig;
+                            bool withContent = r.Kind == GetKind.Ok || r.Kind == GetKind.TooBig;
                             if (r.Kind == GetKind.Ok && r.Body.Length == j.Length &&
                                 Sha.Hex(r.Body, r.Body.Length) == j.Hash)
                             {
@@ -561,8 +561,8 @@ internal static class ChunkDownloader
                                     // The same verified chunk is written to every file and offset
                                     // that uses it. The first target that fails to write stops the
                                     // whole download with code 11.
-                                    foreach (ChunkTarget t2 in j.Targets)
-                                        writers.Write(t2.File, t2.Offset, r.Body, j.Length);
+                                    foreach (ChunkTarget target in j.Targets)
+                                        writers.Write(target.File, target.Offset, r.Body, j.Length);
                                 }
                                 catch (Exception ex)
                                 {
@@ -572,9 +572,9 @@ internal static class ChunkDownloader
                                 // done grows by the chunk length once per job, not once per
                                 // target, so it stays comparable to the total computed from job
                                 // lengths.
-                                long d2 = Interlocked.Add(ref done, j.Length);
+                                long soFar = Interlocked.Add(ref done, j.Length);
                                 rep.Waiting(false);
-                                rep.Download(d2, total);
+                                rep.Download(soFar, total);
                                 break;
                             }
 
@@ -582,7 +582,7 @@ internal static class ChunkDownloader
                             string why = r.Kind == GetKind.Ok ? "sha256 or length mismatch" : r.Describe();
                             if (att >= 6)
                             {
-                                fail(cdn5 ? 5 : 4, "chunk " + j.Hash + " failed 6 attempts, last: " + why);
+                                fail(withContent ? 5 : 4, "chunk " + j.Hash + " failed 6 attempts, last: " + why);
                                 return;
                             }
                             // Attempt 1 waits 1000 ms and attempt 5 waits 16000 ms, each plus up

@@ -592,11 +592,11 @@ namespace CyveVo.Launcher
             // The .complete marker goes before any file is touched, so an interrupted repair
             // leaves the folder marked incomplete.
             FileUtil.DeleteFile(Path.Combine(appDir, ".complete"));
-            HashSet<int> bad2 = new HashSet<int>();
-            foreach (FilePlan f in bad) { Log.Warn("repair: " + f.F.path + " failed its sha256; fetching it again"); bad2.Add(f.Index); if (File.Exists(f.Target) || Directory.Exists(f.Target)) FileUtil.DeleteTree(f.Target); }
+            HashSet<int> reFetch = new HashSet<int>();
+            foreach (FilePlan f in bad) { Log.Warn("repair: " + f.F.path + " failed its sha256; fetching it again"); reFetch.Add(f.Index); if (File.Exists(f.Target) || Directory.Exists(f.Target)) FileUtil.DeleteTree(f.Target); }
             Dictionary<string, List<ChunkSrc>> sources = new Dictionary<string, List<ChunkSrc>>(StringComparer.Ordinal);
             foreach (FilePlan p in plans)
-                if (!bad2.Contains(p.Index))
+                if (!reFetch.Contains(p.Index))
                     for (int i = 0; i < p.F.chunks.Length; i++) AddSrc(sources, p.F.chunks[i], p.Target, (long)i * Paths.ChunkSize);
             OldIndex old = new OldIndex();
             // Only a complete previous build with a verifying manifest is used as a chunk source.
